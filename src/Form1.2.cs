@@ -349,6 +349,24 @@ namespace dornevel
             e.DrawFocusRectangle();
         }
 
+        // 选中配置档里的型号：套用它的功能标志、数量、产品型号，并记为默认
+        private void comboBoxModel_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (loadingModelConfig) return;
+            int idx = comboBoxModel.SelectedIndex;
+            if (idx < 0) return;
+            ApplyModelFlags(idx);
+            SyncCountBoxFromModel();
+            UpdateProductCodeDisplay();
+            SaveModelConfigDefault(idx + 1);
+        }
+
+        // 手动输入型号时刷新产品型号显示
+        private void comboBoxModel_TextChanged(object sender, EventArgs e)
+        {
+            UpdateProductCodeDisplay();
+        }
+
         private void checkBoxImportModel_CheckedChanged(object sender, EventArgs e)
         {
             if (checkBoxImportModel.Checked)
@@ -801,6 +819,77 @@ namespace dornevel
                 e.SuppressKeyPress = true;
             }
         }
+        private void ClearCellBoxes()
+        {
+            richTextBox3.Text = "";
+            richTextBox5.Text = "";
+            richTextBox6.Text = "";
+            richTextBox7.Text = "";
+        }
+
+        // 按整机SN向MES查询电芯SN（后台线程），结果回到界面线程填入 1#~4#
+        private void StartMesQuery(string deviceSn)
+        {
+            SetMesStatus(MesStatusKind.Querying, "MES查询中…");
+            richTextBox9.AppendText("[MES] 查询整机SN：" + deviceSn + "\r\n");
+            Thread t = new Thread(() =>
+            {
+                MesQueryResult r = MesClient.QueryCellSns(MesConfig.Load(), deviceSn);
+                BeginInvoke(new Action(() => MesQueryDone(r)));
+            });
+            t.IsBackground = true;
+            t.Start();
+        }
+
+        private void MesQueryDone(MesQueryResult r)
+        {
+            if (r.Success && r.CellSns.Length != batnumber)
+            {
+                r.Success = false;
+                r.Message = "MES返回电芯数量(" + r.CellSns.Length + ")与设置的数量(" + batnumber + ")不一致";
+            }
+            if (!r.Success)
+            {
+                SetMesStatus(MesStatusKind.Error, "MES查询失败");
+                richTextBox9.AppendText("[MES] 查询失败：" + r.Message + "\r\n");
+                keupdatamode();
+                return;
+            }
+            RichTextBox[] boxes = { richTextBox3, richTextBox5, richTextBox6, richTextBox7 };
+            for (int i = 0; i < r.CellSns.Length; i++) boxes[i].Text = r.CellSns[i];
+            SetMesStatus(MesStatusKind.Ok, "MES查询成功");
+            richTextBox9.AppendText("[MES] 电芯SN：" + string.Join(";", r.CellSns) + "\r\n");
+            // 与在最后一节电芯框按回车相同的下一步
+            richTextBox7_KeyDown(richTextBox7, new KeyEventArgs(Keys.Return));
+        }
+
+        private void SetMesStatus(MesStatusKind kind, string text)
+        {
+            labelMesStatus.Text = text;
+            labelMesStatus.ForeColor = kind == MesStatusKind.Ok ? TestPassColor
+                : kind == MesStatusKind.Error ? TestFailColor
+                : kind == MesStatusKind.Querying ? Color.Blue : TestIdleColor;
+        }
+
+        private void checkBoxEnableMES_CheckedChanged(object sender, EventArgs e)
+        {
+            MesConfig cfg = MesConfig.Load();
+            cfg.MesEnabled = checkBoxEnableMES.Checked;
+            cfg.Save();
+            keupdatamode();
+        }
+
+        private void buttonMesSettings_Click(object sender, EventArgs e)
+        {
+            using (MesSettingsForm dlg = new MesSettingsForm(MesConfig.Load()))
+            {
+                if (dlg.ShowDialog(this) == DialogResult.OK)
+                {
+                    richTextBox9.AppendText("MES设置已保存：" + dlg.Config.Describe() + "\r\n");
+                }
+            }
+        }
+
         private void richTextBox3_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.KeyCode == Keys.Return)

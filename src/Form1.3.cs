@@ -144,6 +144,25 @@ namespace dornevel
         static bool loadingModelConfig = false;
         
         static int fgRTC = 0;
+        // 型号配置档文件名（程序目录下）
+        private const string MODEL_CONFIG_FILE = "updatamodel.txt";
+        // autoupdatamode 等一帧回显的节拍数（timer1 每拍 20ms，共 1 秒）
+        private const int USB_HB_PROBE_TIMEOUT = 50;
+        static string ssss = null;
+        static int ispcnt = 0;
+        static int fgkeyupdatamdoe = 0;
+        static string BatModel = null;
+        public static int USBPortSet = 0;
+        public static int SerialPortSet = 0;
+        static readonly CH9347UsbHost _usbHost = new CH9347UsbHost();
+        static bool isTelleRaDevice = false;
+        static bool isCalroRelDevice = false;
+        // 产测配置与是否已结束（产测流程由设备上报帧驱动）
+        static object _testPassConfig = null;
+        static bool _testPassSettled = false;
+        // Form2 的曲线日志读取
+        public int Congfig_Arr_axisy = 0;
+        public int Congfig_Arr_axisy_stop = 0;
         private enum MesStatusKind { Idle = 0, Querying = 1, Ok = 2, Error = 3 }
 
         // 结果配色：通过 = 深绿 #4CAF50；不通过 = 深红 #E53935；待机 = 灰，白底

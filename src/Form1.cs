@@ -11,6 +11,108 @@ namespace dornevel
 {
     public partial class Form1 : Form
     {
+        public Form1()
+        {
+            InitializeComponent();
+        }
+
+        private unsafe void Form1_Load(object sender, EventArgs e)
+        {
+            if (_usbHost.Open(UsbReadCallBack))
+            {
+                USBPortSet = 1;
+                richTextBox9.AppendText("移动电源USB已连接\r\n");
+            }
+            else
+            {
+                USBPortSet = 0;
+                richTextBox9.AppendText("移动电源USB未连接\r\n");
+            }
+            comboBoxSerialPort.Items.AddRange(SerialPort.GetPortNames());
+            checkBoxEnableMES.Checked = MesConfig.Load().MesEnabled;
+            timer1.Enabled = true;
+        }
+
+        // 烧写流程节拍
+        private void timer1_Tick(object sender, EventArgs e)
+        {
+            if (fgisp != 0) autoupdatamode();
+        }
+
+        // USB命令节拍
+        private void timer2_Tick(object sender, EventArgs e)
+        {
+            if (fgUSBCmd != 0) usbCmdMode();
+            else timer2.Enabled = false;
+        }
+
+        // USB读回调：设备发来的字节转成HEX文本放进聚合缓冲
+        private unsafe void UsbReadCallBack(byte cmd, byte* buf, uint len)
+        {
+            byte[] data = new byte[len];
+            for (int i = 0; i < len; i++) data[i] = buf[i];
+            RxAppend(data, (int)len);
+        }
+
+        private void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
+        {
+            byte[] data = new byte[SerialPort.BytesToRead];
+            RxAppend(data, SerialPort.Read(data, 0, data.Length));
+        }
+
+        private void RxAppend(byte[] data, int len)
+        {
+            char[] chars = new char[len * 2];
+            for (int i = 0; i < len; i++)
+            {
+                chars[i * 2] = _hexTable[data[i] >> 4];
+                chars[i * 2 + 1] = _hexTable[data[i] & 0xF];
+            }
+            lock (_rxAccumLock)
+            {
+                _rxAccum.Append(chars);
+            }
+            fgPrint = 1;
+        }
+
+        private void buttonSerialPort_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                if (SerialPort.IsOpen)
+                {
+                    SerialPort.Close();
+                    SerialPortSet = 0;
+                    buttonSerialPort.Text = "打开串口";
+                    richTextBox2.AppendText("[串口] 已关闭 " + SerialPort.PortName + "\r\n");
+                }
+                else
+                {
+                    SerialPort.PortName = comboBoxSerialPort.Text.Trim();
+                    SerialPort.Open();
+                    SerialPortSet = 1;
+                    buttonSerialPort.Text = "关闭串口";
+                    richTextBox2.AppendText("[串口] 已打开 " + SerialPort.PortName + "\r\n");
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("打开串口失败：" + ex.Message, "错误提醒", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            }
+        }
+
+        // 只同步时钟：autoupdatamode 在 fgRTC = 1 时跳过型号和编号检查
+        private void buttonRTC_Click(object sender, EventArgs e)
+        {
+            fgRTC = 1;
+            fgisp = 1;
+        }
+
+        private void buttonForm2_Click(object sender, EventArgs e)
+        {
+            new Form2().Show();
+        }
+
         private void sentusbRTC()
         {
             DateTime now = DateTime.Now;
@@ -61,6 +163,31 @@ namespace dornevel
             {
                 bool result = _usbHost.WriteDataToDevice(0, data, 14, 1000);
             }
+        }
+
+        // 进入ISP模式帧：与 usbCmdMode 状态1 相同的 "EESONISP" + 校验
+        private void sentusbisp()
+        {
+            byte[] data = new byte[9];
+            data[0] = 69; data[1] = 69; data[2] = 83; data[3] = 79; data[4] = 78;
+            data[5] = 73; data[6] = 83; data[7] = 80; data[8] = 0;
+            byte cs = 0;
+            for (int i = 0; i < 8; i++) cs ^= data[i];
+            data[8] = cs;
+            ipslen = 9;
+            for (int i = 0; i < ipslen; i++) ispdata[i] = data[i];
+            if (SerialPortSet == 1 && SerialPort.IsOpen)
+            {
+                SerialPort.Write(data, 0, 9);
+                richTextBox2.AppendText("[串口] 发送ISPMODE | HEX=" + BitConverter.ToString(data).Replace("-", " ") + "\r\n");
+            }
+            else if (USBPortSet == 1)
+            { _usbHost.WriteDataToDevice(0, data, 9, 1000); }
+        }
+
+        private static byte ByteToBCD(byte b)
+        {
+            return (byte)(((b / 10) << 4) | (b % 10));
         }
 
         private void sentusbcycleclear()
@@ -239,6 +366,25 @@ namespace dornevel
                 // The accumulated hex text is matched against the last sent frame, and ssss is
                 // passed by ref so the matcher can trim it.
                 fgbj = EchoFrameMatcher.Match(ref ssss, ispdata, ipslen) ? 1 : 0;
+            }
+        }
+
+        // 取走并清空聚合缓冲里的HEX文本
+        private static string RxTake()
+        {
+            lock (_rxAccumLock)
+            {
+                string s = _rxAccum.ToString();
+                _rxAccum.Clear();
+                return s;
+            }
+        }
+
+        private static void RxClear()
+        {
+            lock (_rxAccumLock)
+            {
+                _rxAccum.Clear();
             }
         }
 
@@ -421,6 +567,63 @@ namespace dornevel
             autoCalAutoStarted = false;
             autoCalRunCount = 0;
             PromptRetryCalibration();
+        }
+
+        private void EnsureUsbPanelVisible()
+        {
+            tabControl1.SelectedTab = tabPageUsb;
+        }
+
+        // 手动电压校准：与自动校准同样的采样流程，失败时直接提示重试
+        private void btnCalibrateVoltage_Click(object sender, EventArgs e)
+        {
+            if (USBPortSet != 1)
+            {
+                MessageBox.Show("没有连接移动电源USB模式", "错误提醒", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                return;
+            }
+            StartAutoVoltageCalibration("手动");
+            autoCalAutoStarted = false;
+        }
+
+        // 校准失败：询问是否擦除异常记录后重新校准（擦除成功后 usbCmdMode 再询问校准）
+        private void PromptRetryCalibration()
+        {
+            DialogResult r = MessageBox.Show(this, "电池电压校准失败，是否擦除所有异常记录后重新校准？", "电压校准", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+            if (r != DialogResult.Yes) return;
+            if (StartUsbCmd(1)) autoCalibrateAfterErase = true;
+        }
+
+        // USB命令按钮：Tag 是 usbCmdMode 的命令类型
+        private void buttonUsbCmd_Click(object sender, EventArgs e)
+        {
+            int type = int.Parse((string)((Button)sender).Tag);
+            if (type == 4 && (!int.TryParse(txtCycleCount.Text.Trim(), out usbCmdCycleCount) || usbCmdCycleCount < 0 || usbCmdCycleCount > 65535))
+            {
+                MessageBox.Show("循环次数请填写0~65535的数字", "错误提醒", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                return;
+            }
+            if (type == 8 && !byte.TryParse(txtSpecialValue.Text.Trim(), System.Globalization.NumberStyles.HexNumber, null, out usbSpecialProtocolValue))
+            {
+                MessageBox.Show("特殊协议值请填写一个字节的十六进制数", "错误提醒", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                return;
+            }
+            StartUsbCmd(type);
+        }
+
+        private bool StartUsbCmd(int type)
+        {
+            if (USBPortSet != 1)
+            {
+                MessageBox.Show("没有连接移动电源USB模式", "错误提醒", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                return false;
+            }
+            EnsureUsbPanelVisible();
+            usbCmdType = type;
+            usbCmdCnt = 0;
+            fgUSBCmd = 1;
+            timer2.Enabled = true;
+            return true;
         }
 
         // ── ISP回显检测 ──
