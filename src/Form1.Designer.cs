@@ -650,7 +650,6 @@ namespace dornevel
             // SerialPort
             // 
             this.SerialPort.BaudRate = 115200;
-            this.SerialPort.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(this.SerialPort_DataReceived);
             // 
             // Form1
             // 

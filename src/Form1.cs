@@ -33,9 +33,14 @@ namespace dornevel
             timer1.Enabled = true;
         }
 
-        // 烧写流程节拍
+        // 烧写流程节拍；串口收到的数据在这里并入聚合缓冲（Mono 的 SerialPort 不触发 DataReceived）
         private void timer1_Tick(object sender, EventArgs e)
         {
+            if (SerialPortSet == 1 && SerialPort.IsOpen && SerialPort.BytesToRead > 0)
+            {
+                byte[] data = new byte[SerialPort.BytesToRead];
+                RxAppend(data, SerialPort.Read(data, 0, data.Length));
+            }
             if (fgisp != 0) autoupdatamode();
         }
 
@@ -52,12 +57,6 @@ namespace dornevel
             byte[] data = new byte[len];
             for (int i = 0; i < len; i++) data[i] = buf[i];
             RxAppend(data, (int)len);
-        }
-
-        private void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
-        {
-            byte[] data = new byte[SerialPort.BytesToRead];
-            RxAppend(data, SerialPort.Read(data, 0, data.Length));
         }
 
         private void RxAppend(byte[] data, int len)
