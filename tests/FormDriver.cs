@@ -115,6 +115,18 @@ namespace dornevel.Tests
             typeof(Control).GetMethod("OnKeyDown", Any).Invoke(b, new object[] { new KeyEventArgs(Keys.Return) });
         }
 
+        /// <summary>Model typed, count, 自动烧写 ticked and 设置 pressed; the offer to add the model is cancelled.</summary>
+        public void SetTypedModel(string model, int count)
+        {
+            Ctl<ComboBox>("comboBoxModel").Text = model;
+            Ctl<RichTextBox>("richTextBox4").Text = count.ToString();
+            Ctl<CheckBox>("checkBox1").Checked = true;
+            int before = Dialogs.Count;
+            Click("button30");
+            Assert.True(Pump(() => Dialogs.Count > before, 3000));
+            Assert.Contains("加入配置档", Dialogs[before]);
+        }
+
         public string Log { get { return Ctl<RichTextBox>("richTextBox9").Text; } }
 
         public string UsbLog { get { return Ctl<RichTextBox>("richTextBox10").Text; } }

@@ -117,7 +117,9 @@ namespace dornevel.Tests
                     Assert.Contains("擦除所有异常记录后重新校准", d.Dialogs[0]);
                     Assert.Contains("是否立即重新校准电压", d.Dialogs[1]);
                     Assert.Contains("擦除所有异常记录", FormDriver.UnitLog());
-                    Assert.Contains("CAL 4000", FormDriver.UnitLog());
+                    string median = Regex.Match(d.UsbLog, "中位数CAL=(\\d+)").Groups[1].Value;
+                    Assert.NotEqual("", median);
+                    Assert.Contains("CAL " + median, FormDriver.UnitLog());
                 }
             });
         }

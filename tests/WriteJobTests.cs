@@ -5,17 +5,6 @@ namespace dornevel.Tests
 {
     public class WriteJobTests
     {
-        // 型号手输、数量、设置（加入配置档的询问取消），两个编号各按回车
-        static void SetTypedModel(FormDriver d, string model, int count)
-        {
-            d.Ctl<ComboBox>("comboBoxModel").Text = model;
-            d.Ctl<RichTextBox>("richTextBox4").Text = count.ToString();
-            d.Ctl<CheckBox>("checkBox1").Checked = true;
-            d.Click("button30");
-            Assert.True(FormDriver.Pump(() => d.Dialogs.Count > 0, 3000));
-            Assert.Contains("加入配置档", d.Dialogs[0]);
-        }
-
         [Fact]
         public void TypedModelTwoCellsIsWrittenToTheUnit()
         {
@@ -24,7 +13,7 @@ namespace dornevel.Tests
                 using (FormDriver d = new FormDriver())
                 {
                     Assert.Contains("移动电源USB已连接", d.Log);
-                    SetTypedModel(d, "ABC-123", 2);
+                    d.SetTypedModel("ABC-123", 2);
                     d.Scan("richTextBox3", "CELL0001");
                     d.Scan("richTextBox5", "CELL0002");
                     Assert.True(d.WaitIdle(10000));
@@ -48,7 +37,7 @@ namespace dornevel.Tests
                 using (FormDriver d = new FormDriver())
                 {
                     d.Ctl<CheckBox>("checkBoxTelleRaSN").Checked = true;
-                    SetTypedModel(d, "TR-200", 2);
+                    d.SetTypedModel("TR-200", 2);
                     d.Scan("richTextBox11", "SN20261214");
                     d.Scan("richTextBox3", "CELLA001");
                     d.Scan("richTextBox5", "CELLA002");
@@ -66,7 +55,7 @@ namespace dornevel.Tests
             {
                 using (FormDriver d = new FormDriver("mode=silent"))
                 {
-                    SetTypedModel(d, "ABC-123", 1);
+                    d.SetTypedModel("ABC-123", 1);
                     d.Scan("richTextBox3", "CELL0001");
                     Assert.True(d.WaitIdle(40000));
                     Assert.Contains("ISPMODE ispcnt1", d.Log);
