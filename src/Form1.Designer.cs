@@ -241,14 +241,14 @@ namespace dornevel
             // 
             this.richTextBox11.Location = new System.Drawing.Point(100, 90);
             this.richTextBox11.Name = "richTextBox11";
-            this.richTextBox11.Size = new System.Drawing.Size(320, 26);
+            this.richTextBox11.Size = new System.Drawing.Size(240, 26);
             this.richTextBox11.TabIndex = 8;
             this.richTextBox11.Text = "";
             this.richTextBox11.KeyDown += new System.Windows.Forms.KeyEventHandler(this.richTextBox11_KeyDown);
             // 
             // labelMesStatus
             // 
-            this.labelMesStatus.Location = new System.Drawing.Point(430, 94);
+            this.labelMesStatus.Location = new System.Drawing.Point(350, 94);
             this.labelMesStatus.Name = "labelMesStatus";
             this.labelMesStatus.AutoSize = true;
             this.labelMesStatus.TabIndex = 9;

@@ -67,9 +67,8 @@ namespace dornevel
             Controls.Add(btnTest);
 
             labelResult = new Label();
-            labelResult.AutoSize = true;
-            labelResult.MaximumSize = new System.Drawing.Size(330, 0);
-            labelResult.Location = new System.Drawing.Point(136, 214);
+            labelResult.Location = new System.Drawing.Point(136, 206);
+            labelResult.Size = new System.Drawing.Size(330, 60);
             Controls.Add(labelResult);
 
             Button btnSave = new Button();
