@@ -573,14 +573,18 @@ namespace dornevel
             tabControl1.SelectedTab = tabPageUsb;
         }
 
+        // USB未连接时提示并返回 false
+        private bool UsbConnectedOrWarn()
+        {
+            if (USBPortSet == 1) return true;
+            MessageBox.Show("没有连接移动电源USB模式", "错误提醒", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            return false;
+        }
+
         // 手动电压校准：与自动校准同样的采样流程，失败时直接提示重试
         private void btnCalibrateVoltage_Click(object sender, EventArgs e)
         {
-            if (USBPortSet != 1)
-            {
-                MessageBox.Show("没有连接移动电源USB模式", "错误提醒", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-                return;
-            }
+            if (!UsbConnectedOrWarn()) return;
             StartAutoVoltageCalibration("手动");
             autoCalAutoStarted = false;
         }
@@ -612,11 +616,7 @@ namespace dornevel
 
         private bool StartUsbCmd(int type)
         {
-            if (USBPortSet != 1)
-            {
-                MessageBox.Show("没有连接移动电源USB模式", "错误提醒", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-                return false;
-            }
+            if (!UsbConnectedOrWarn()) return false;
             EnsureUsbPanelVisible();
             usbCmdType = type;
             usbCmdCnt = 0;
