@@ -158,18 +158,33 @@ namespace dornevel.Tests
             Application.DoEvents();
         }
 
-        /// <summary>Runs a test body on an STA thread, as WinForms wants, and rethrows its failure.</summary>
+        static readonly System.Collections.Concurrent.BlockingCollection<Action> uiQueue = new System.Collections.Concurrent.BlockingCollection<Action>();
+        static Thread uiThread;
+
+        /// <summary>Runs a test body on the one STA thread that all the tests' forms live on, and rethrows its failure.</summary>
         public static void Run(Action body)
         {
-            Exception failure = null;
-            Thread t = new Thread(() =>
+            lock (uiQueue)
             {
-                try { body(); }
-                catch (Exception ex) { failure = ex; }
-            });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            t.Join();
+                if (uiThread == null)
+                {
+                    uiThread = new Thread(() => { foreach (Action a in uiQueue.GetConsumingEnumerable()) a(); });
+                    uiThread.IsBackground = true;
+                    uiThread.SetApartmentState(ApartmentState.STA);
+                    uiThread.Start();
+                }
+            }
+            Exception failure = null;
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            {
+                uiQueue.Add(() =>
+                {
+                    try { body(); }
+                    catch (Exception ex) { failure = ex; }
+                    finally { done.Set(); }
+                });
+                done.Wait();
+            }
             if (failure != null) throw new Exception(failure.Message, failure);
         }
     }
