@@ -236,8 +236,8 @@ namespace dornevel
         }
         private void sentusbcoding()
         {
-            byte blen = (byte)BatModel.Length;
             byte[] b1 = Encoding.UTF8.GetBytes(BatModel);
+            byte blen = (byte)b1.Length;
             byte[] data;
             int len;
 
@@ -288,14 +288,14 @@ namespace dornevel
             else
             {
                 // 帧: Header(9) + 型号长度(1) + 型号 + 每节电池: 编号长度(1) + 编号 + CheckSum(1)
-                byte b2 = (byte)richTextBox3.TextLength;
-                byte b3 = (byte)richTextBox5.TextLength;
-                byte b4 = (byte)richTextBox6.TextLength;
-                byte b5 = (byte)richTextBox7.TextLength;
                 byte[] b6 = Encoding.UTF8.GetBytes(richTextBox3.Text);
                 byte[] b7 = Encoding.UTF8.GetBytes(richTextBox5.Text);
                 byte[] b8 = Encoding.UTF8.GetBytes(richTextBox6.Text);
                 byte[] b9 = Encoding.UTF8.GetBytes(richTextBox7.Text);
+                byte b2 = (byte)b6.Length;
+                byte b3 = (byte)b7.Length;
+                byte b4 = (byte)b8.Length;
+                byte b5 = (byte)b9.Length;
 
                 // The buffer may be longer than the frame; only len bytes are checksummed and
                 // sent.

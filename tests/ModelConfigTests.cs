@@ -8,7 +8,7 @@ namespace dornevel.Tests
 {
     public class ModelConfigTests
     {
-        static string ConfigPath
+        internal static string ConfigPath
         {
             get { return (string)typeof(Form1).GetProperty("ModelConfigPath", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
         }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows.Forms;
 using Xunit;
 
@@ -25,6 +26,25 @@ namespace dornevel.Tests
                     Assert.Contains("进入ISP模式", unit);
                     Assert.Contains("时钟 20", unit);
                     Assert.Contains("编号 2节 ABC-123;CELL0001;CELL0002", unit);
+                }
+            });
+        }
+
+        [Fact]
+        public void ChineseModelFromTheConfigIsWrittenWhole()
+        {
+            FormDriver.Run(() =>
+            {
+                File.WriteAllText(ModelConfigTests.ConfigPath, "<Default><1>\r\n<Battery_Model><锂电-X1><1><L1><自动烧写>\r\n");
+                using (FormDriver d = new FormDriver())
+                {
+                    d.Ctl<CheckBox>("checkBoxImportModel").Checked = true;
+                    d.Click("button30");
+                    d.Scan("richTextBox3", "CN0001");
+                    Assert.True(d.WaitIdle(10000));
+                    Assert.Contains("电池编号烧写成功", d.Log);
+                    Assert.Contains("编号 1节 锂电-X1;CN0001", FormDriver.UnitLog());
+                    Assert.Empty(d.Dialogs);
                 }
             });
         }
