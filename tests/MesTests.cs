@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -60,6 +62,36 @@ namespace dornevel.Tests
                         Assert.Equal(0, (int)d.Get("fgisp"));
                     }
                     Assert.DoesNotContain("编号", FormDriver.UnitLog());
+                }
+            });
+        }
+
+        // 在MES设置里改MES地址，再按给定的按钮
+        static DialogResult EditUrlAndPress(Form dialog, string url, string button)
+        {
+            dialog.Controls.OfType<TextBox>().First().Text = url;
+            dialog.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
+            return dialog.DialogResult;
+        }
+
+        [Fact]
+        public void SettingsDialogSavesOnSaveAndLeavesTheFileOnCancel()
+        {
+            FormDriver.Run(() =>
+            {
+                using (FormDriver d = new FormDriver())
+                {
+                    new MesConfig { ConnectionMode = MesConfig.ModeDirect, MesBaseUrl = mes.BaseUrl }.Save();
+                    d.Answer = f => EditUrlAndPress(f, "http://127.0.0.1:18099/", "保存");
+                    d.Click("buttonMesSettings");
+                    Assert.Contains("MES设置已保存：直连 http://127.0.0.1:18099/", d.Log);
+                    Assert.Equal("http://127.0.0.1:18099/", MesConfig.Load().MesBaseUrl);
+                    string saved = File.ReadAllText(MesConfig.ConfigFilePath);
+
+                    d.Answer = f => EditUrlAndPress(f, "http://127.0.0.1:18098/", "取消");
+                    d.Click("buttonMesSettings");
+                    Assert.Equal(saved, File.ReadAllText(MesConfig.ConfigFilePath));
+                    Assert.Equal(1, d.Log.Split('\n').Count(l => l.Contains("MES设置已保存")));
                 }
             });
         }
