@@ -46,6 +46,10 @@ namespace dornevel
             }
 
             int idx = buffer.IndexOf(expectedHex, StringComparison.Ordinal);
+            while (idx > 0 && (idx & 1) == 1) // 奇数位置跨了字节，不算
+            {
+                idx = buffer.IndexOf(expectedHex, idx + 1, StringComparison.Ordinal);
+            }
             if (idx >= 0)
             {
                 buffer = buffer.Substring(idx + expectedHex.Length);

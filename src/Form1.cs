@@ -650,6 +650,9 @@ namespace dornevel
                         ushort ADC = (ushort)(rx[oADC+5] | (rx[oADC+4] << 8));
                         ushort IIC = (ushort)(rx[oIIC+5] | (rx[oIIC+4] << 8));
                         ushort curCAL = (ushort)(rx[oCAL+5] | (rx[oCAL+4] << 8));
+                        // IIC=0 gives no CAL: the report is not a valid value, and the wait for a
+                        // sample runs out as a timeout.
+                        if (IIC == 0) return;
                         // The new CAL is ADC*CAL/IIC in 32-bit math, clamped to 16 bits. For
                         // example, ADC=1000, CAL=4096 and IIC=1024 give 4000.
                         uint na = (uint)ADC * curCAL;
@@ -671,6 +674,7 @@ namespace dornevel
                     // "43533D" is the hex text of "CS="; the 8 hex digits after it are the 4
                     // checksum bytes.
                     int idx = ssss.IndexOf("43533D");
+                    while (idx > 0 && (idx & 1) == 1) idx = ssss.IndexOf("43533D", idx + 1); // 只认字节边界上的
                     // The tag plus all 8 digits must already be buffered; otherwise parsing waits
                     // for the next poll.
                     if (idx >= 0 && ssss.Length >= idx + 6 + 8) {

@@ -122,6 +122,8 @@ namespace dornevel
             }
             graphics.DrawString("W:", font, Brushes.Green, 5, 5);
            
+            font.Dispose(); brush1.Dispose(); brush2.Dispose(); brushknob.Dispose();
+            penborder.Dispose(); penline.Dispose(); penXline.Dispose(); penYline.Dispose();
             this.graphics.Dispose();
             return bitmap;
         }
@@ -198,9 +200,8 @@ namespace dornevel
 
         private void Draw_Cure(float x, float y)
         {
-            //创建一个GDI +图片
-            Graphics g = pictureBox1.CreateGraphics();
-            g.DrawImage(this.pictureBox1.Image, 0, 0, pictureBox1.Width, pictureBox1.Height);//加载原始图片
+            //画在图片上，重绘后不丢
+            Graphics g = Graphics.FromImage(this.pictureBox1.Image);
             Brush PenCir = new SolidBrush(Color.Red);
             Pen PenLine = new Pen(Color.Yellow, 1);
             PointF[] curvePoints = new PointF[2];
@@ -224,6 +225,8 @@ namespace dornevel
 
             // 释放资源
             g.Dispose();
+            PenCir.Dispose();
+            PenLine.Dispose();
             this.pictureBox1.Image = this.pictureBox1.Image;
         }
 

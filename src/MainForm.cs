@@ -332,6 +332,7 @@ namespace dornevel
                     if (wex.Response != null)
                     {
                         message = "直连成功, MES服务在线(HTTP " + (int)((System.Net.HttpWebResponse)wex.Response).StatusCode + ")";
+                        wex.Response.Close();
                         return true;
                     }
                     message = "直连失败: " + wex.Message;
@@ -509,6 +510,8 @@ namespace dornevel
 
                 using (SshClient client = new SshClient(ci))
                 {
+                    // 和免密模式的 ssh.exe 一样按 known_hosts 认跳板机的主机密钥
+                    client.HostKeyReceived += delegate (object s, HostKeyEventArgs e) { e.CanTrust = KnownHostAccepts(host, port, e.HostKeyName, e.HostKey); };
                     client.Connect();
                     using (SshCommand cmd = client.CreateCommand(remoteCmdLine))
                     {
@@ -544,6 +547,42 @@ namespace dornevel
             {
                 return "SSH调用异常: " + ex.Message;
             }
+        }
+
+        // 读本机 OpenSSH 的 ~/.ssh/known_hosts (含哈希过的主机名), 同 StrictHostKeyChecking=accept-new:
+        // 记过的同类型密钥必须一致; 没记过的首次连接时记下
+        private static bool KnownHostAccepts(string host, int port, string keyName, byte[] key)
+        {
+            string name = port == 22 ? host : "[" + host + "]:" + port;
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh", "known_hosts");
+            string keyText = Convert.ToBase64String(key);
+            bool known = false;
+            if (File.Exists(path))
+            {
+                foreach (string line in File.ReadAllLines(path))
+                {
+                    string[] f = line.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (f.Length < 3 || f[1] != keyName || !KnownHostNameMatches(f[0], name)) continue;
+                    if (f[2] == keyText) return true;
+                    known = true;
+                }
+            }
+            if (known) return false;
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.AppendAllText(path, name + " " + keyName + " " + keyText + "\n");
+            return true;
+        }
+
+        // known_hosts 的主机名栏: 逗号分隔的名字, 或 |1|盐|HMAC-SHA1
+        private static bool KnownHostNameMatches(string field, string name)
+        {
+            string[] h = field.Split('|');
+            if (h.Length == 4 && h[1] == "1")
+            {
+                using (HMACSHA1 mac = new HMACSHA1(Convert.FromBase64String(h[2])))
+                    return Convert.ToBase64String(mac.ComputeHash(Encoding.UTF8.GetBytes(name))) == h[3];
+            }
+            return Array.IndexOf(field.Split(','), name) >= 0;
         }
 
         // 生成远端 PowerShell 脚本: 在跳板机上 POST JSON → MES API, 输出响应体

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -24,6 +25,8 @@ namespace dornevel.Tests
                         TimeSpan shown;
                         Assert.True(FormDriver.Pump(() => TimeSpan.TryParse(clock.Text, out shown), 3000), clock.Text);
                         Assert.True(curve.Time_Start);
+                        // 开始 画的点在图上，重绘后还在
+                        Assert.Equal(Color.Red.ToArgb(), curve.bitmap.GetPixel(100, 103).ToArgb());
                     }
                     finally
                     {

@@ -110,6 +110,34 @@ namespace dornevel.Tests
             Assert.Equal(new[] { "CELLM01", "CELLM02" }, r.CellSns);
         }
 
+        // 密码模式（SSH.NET）和免密模式一样按 ~/.ssh/known_hosts 认跳板机：首次记下，换了密钥就拒绝
+        [Fact]
+        public void PasswordModeRecordsTheJumpHostKeyAndRefusesAnother()
+        {
+            string knownHosts = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh", "known_hosts");
+            string saved = File.Exists(knownHosts) ? File.ReadAllText(knownHosts) : "";
+            MesConfig cfg = new MesConfig { ConnectionMode = MesConfig.ModeSshJump, MesBaseUrl = mes.BaseUrl, SshJumpHost = "mesjump" + JumpHost.Substring(JumpHost.IndexOf('@')), SshAuthMode = MesConfig.AuthPassword };
+            cfg.SetSshPassword("mesjump-pass");
+            try
+            {
+                File.WriteAllText(knownHosts, "");
+                MesQueryResult r = MesClient.QueryCellSns(cfg, "DEV001", 20000);
+                Assert.True(r.Success, r.Message);
+                string[] entry = File.ReadAllText(knownHosts).Trim().Split(' ');
+                Assert.Equal(3, entry.Length);
+                byte[] other = Convert.FromBase64String(entry[2]);
+                other[other.Length - 1] ^= 1;
+                File.WriteAllText(knownHosts, entry[0] + " " + entry[1] + " " + Convert.ToBase64String(other) + "\n");
+                r = MesClient.QueryCellSns(cfg, "DEV001", 20000);
+                Assert.False(r.Success);
+                Assert.StartsWith("SSH连接失败", r.Message);
+            }
+            finally
+            {
+                File.WriteAllText(knownHosts, saved);
+            }
+        }
+
         [Fact]
         public void ClosedJumpHostPortGivesTheSshExitCode()
         {

@@ -99,6 +99,23 @@ namespace dornevel.Tests
         }
 
         [Fact]
+        public void SampleWithZeroIicIsNotCountedAndTheRunFails()
+        {
+            FormDriver.Run(() =>
+            {
+                using (FormDriver d = new FormDriver("mode=normal\niic=0"))
+                {
+                    d.Ctl<TextBox>("txtCalSampleCount").Text = "1";
+                    d.Click("btnCalibrateVoltage");
+                    Assert.True(d.WaitIdle(20000));
+                    Assert.Contains("1次内未收集到1个有效值", d.UsbLog);
+                    Assert.Contains("擦除所有异常记录后重新校准", Assert.Single(d.Dialogs));
+                    Assert.DoesNotContain("CAL ", FormDriver.UnitLog());
+                }
+            });
+        }
+
+        [Fact]
         public void FailedCalibrationOffersEraseThenCalibratesAgain()
         {
             FormDriver.Run(() =>
