@@ -45,11 +45,7 @@ namespace dornevel
                 return false;
             }
 
-            int idx = buffer.IndexOf(expectedHex, StringComparison.Ordinal);
-            while (idx > 0 && (idx & 1) == 1) // 奇数位置跨了字节，不算
-            {
-                idx = buffer.IndexOf(expectedHex, idx + 1, StringComparison.Ordinal);
-            }
+            int idx = ByteAlignedIndexOf(buffer, expectedHex);
             if (idx >= 0)
             {
                 buffer = buffer.Substring(idx + expectedHex.Length);
@@ -63,6 +59,17 @@ namespace dornevel
                 buffer = keep <= 0 ? null : buffer.Substring(buffer.Length - keep);
             }
             return false;
+        }
+
+        // 十六进制文本里找 hex，只认字节边界（偶数位置）上的；奇数位置跨了字节，不算
+        public static int ByteAlignedIndexOf(string buffer, string hex)
+        {
+            int idx = buffer.IndexOf(hex, StringComparison.Ordinal);
+            while (idx > 0 && (idx & 1) == 1)
+            {
+                idx = buffer.IndexOf(hex, idx + 1, StringComparison.Ordinal);
+            }
+            return idx;
         }
 
         // 返回 buffer 末尾与 expectedHex 开头的最长公共长度（必须偶数）。

@@ -673,8 +673,7 @@ namespace dornevel
                 if (ssss != null && ssss.Length >= 14) {
                     // "43533D" is the hex text of "CS="; the 8 hex digits after it are the 4
                     // checksum bytes.
-                    int idx = ssss.IndexOf("43533D");
-                    while (idx > 0 && (idx & 1) == 1) idx = ssss.IndexOf("43533D", idx + 1); // 只认字节边界上的
+                    int idx = EchoFrameMatcher.ByteAlignedIndexOf(ssss, "43533D");
                     // The tag plus all 8 digits must already be buffered; otherwise parsing waits
                     // for the next poll.
                     if (idx >= 0 && ssss.Length >= idx + 6 + 8) {
