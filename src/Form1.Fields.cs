@@ -41,8 +41,8 @@ namespace dornevel
         public static int Packetcnt = 0;
         public static int batnumber = 0;
         static byte[] ispdata = new byte[200];
-        public static int ipslen = 0;
-        private static string[,] Congfig_Arr = new string[14, 9];
+        public static int isplen = 0;
+        private static string[,] Config_Arr = new string[14, 9];
         public static byte[] g_sRXbuf = new byte[513];//接收串口缓冲
         public static uint USB_RXlen = 0;
         public static int intArr = 0;
@@ -65,7 +65,7 @@ namespace dornevel
         static bool lastParsedBatteryResult = false;
         public static int lanhemode = 0;
         public static bool fgdecode = false;
-        public static string lenhedata = null;
+        public static string lanhedata = null;
         public static int lanhelen = 0;
         static int lanheMode1Tick = 0;
         public static int lanhemodecnt = 0;
@@ -112,8 +112,8 @@ namespace dornevel
         static int usbCmdCycleCount = 0;
         static int usbCmdCnt = 0;     //发送命令计数
         static int usbCmdTimeout = 0; //发送命令超时计数
-        static byte[] usbCmdRxData = new byte[16];//USB命令接收数据
-        static int usbCmdRxLen = 0;   //USB命令接收长度
+        static byte[] usbCmdTxData = new byte[16];//USB命令发送的帧（等它的回显）
+        static int usbCmdTxLen = 0;   //USB命令发送的帧长度
         static int fgUSBCmdResp = 0;  //USB命令响应标志
         static int usbCalAttempt = 0;
         static int usbCalCount = 0;
@@ -135,7 +135,7 @@ namespace dornevel
         static int autoCalRunCount = 0;
         static int beforetxt = 0;
         // ---------- 型号配置档 ----------
-        static int fgssset = 0;
+        static int fgModelSet = 0;
         static readonly List<string> modelConfigNames = new List<string>();
         static readonly List<int> modelConfigCounts = new List<int>();
         static readonly List<string> modelConfigCodes = new List<string>();
@@ -148,9 +148,9 @@ namespace dornevel
         private const string MODEL_CONFIG_FILE = "updatamodel.txt";
         // autoupdatamode 等一帧回显的节拍数（timer1 每拍 20ms，共 1 秒）
         private const int USB_HB_PROBE_TIMEOUT = 50;
-        static string ssss = null;
+        static string rxHexText = null;
         static int ispcnt = 0;
-        static int fgkeyupdatamdoe = 0;
+        static int fgNewPack = 0;
         static string BatModel = null;
         public static int USBPortSet = 0;
         public static int SerialPortSet = 0;
@@ -161,8 +161,8 @@ namespace dornevel
         static object _testPassConfig = null;
         static bool _testPassSettled = false;
         // Form2 的曲线日志读取
-        public int Congfig_Arr_axisy = 0;
-        public int Congfig_Arr_axisy_stop = 0;
+        public int Config_Arr_axisy = 0;
+        public int Config_Arr_axisy_stop = 0;
         private enum MesStatusKind { Idle = 0, Querying = 1, Ok = 2, Error = 3 }
 
         // 结果配色：通过 = 深绿 #4CAF50；不通过 = 深红 #E53935；待机 = 灰，白底

@@ -441,7 +441,7 @@ namespace dornevel
         /// </summary>
         private void autoupdatamode()
         {
-            byte index = 0;
+            byte modelLen = 0;
             // When fgRTC is 1 the run only syncs the clock, so the model and serial checks are
             // skipped.
             if (BatModel == null && fgRTC == 0)
@@ -458,7 +458,7 @@ namespace dornevel
             int batdatnumber = 0;
             if (fgRTC == 0)
             {
-                index = (byte)BatModel.Length;
+                modelLen = (byte)BatModel.Length;
                 byte tem1 = (byte)richTextBox3.TextLength;
                 byte tem2 = (byte)richTextBox5.TextLength;
                 byte tem3 = (byte)richTextBox6.TextLength;
@@ -470,7 +470,7 @@ namespace dornevel
                 if (tem3 > 2) batdatnumber++;
                 if (tem4 > 2) batdatnumber++;
                 // An empty model name forces a mismatch, because batnumber is never -1.
-                if (index <= 0) batdatnumber = -1;
+                if (modelLen <= 0) batdatnumber = -1;
             }
 
             if (batdatnumber == batnumber || fgRTC == 1)
@@ -493,7 +493,7 @@ namespace dornevel
                         richTextBox9.Text = "";
                     }
                     RxClear();
-                    ssss = null;
+                    rxHexText = null;
                     fgbj = 0;
                     isptimeout = 0;
                     sentusbisp();
@@ -504,7 +504,7 @@ namespace dornevel
                     isptimeout++;
                     if (isptimeout <= USB_HB_PROBE_TIMEOUT)
                     {
-                        rxdata222();
+                        checkIspResp();
                         if (fgbj == 1)
                         {
                             ispcnt = 0;
@@ -526,14 +526,14 @@ namespace dornevel
                             {
                                 richTextBox9.AppendText("ISPMODE ispcnt" + aa + "\r\n");
                             }
-                            keupdatamode();
+                            ReadyNextScan();
                         }
                         if (ispcnt == 0)
                         {
                             fgRTC = 0;
                             fgisp = 0;
                             richTextBox9.AppendText("ISPMODE错误!!\r\n");
-                            keupdatamode();
+                            ReadyNextScan();
                         }
                     }
                 }
@@ -542,7 +542,7 @@ namespace dornevel
                     progressBar1.Value = 20;
                     richTextBox9.AppendText("ISPMODE成功！\r\n");
                     RxClear();
-                    ssss = null;
+                    rxHexText = null;
                     fgbj = 0;
                     isptimeout = 0;
                     ispNoRespCount = 0;
@@ -554,7 +554,7 @@ namespace dornevel
                     isptimeout++;
                     if (isptimeout <= USB_HB_PROBE_TIMEOUT)
                     {
-                        rxdata222();
+                        checkIspResp();
                         if (fgbj == 1)
                         {
                             // A clock-only run finishes here at 100%. A full run goes on to the
@@ -565,7 +565,7 @@ namespace dornevel
                                 fgRTC = 0;
                                 richTextBox9.AppendText("RTC同步成功！\r\n");
                                 RxClear();
-                                ssss = null;
+                                rxHexText = null;
                                 progressBar1.Value = 100;
                                 Thread.Sleep(50);
                             }
@@ -604,7 +604,7 @@ namespace dornevel
                             fgRTC = 0;
                             fgisp = 0;
                             richTextBox9.AppendText("RTC同步错误！!\r\n");
-                            keupdatamode();
+                            ReadyNextScan();
                         }
                     }
                 }
@@ -612,7 +612,7 @@ namespace dornevel
                 {
                     progressBar1.Value = 40;
                     RxClear();
-                    ssss = null;
+                    rxHexText = null;
                     fgbj = 0;
                     isptimeout = 0;
                     ispNoRespCount = 0;
@@ -624,7 +624,7 @@ namespace dornevel
                     isptimeout++;
                     if (isptimeout <= USB_HB_PROBE_TIMEOUT)
                     {
-                        rxdata222();
+                        checkIspResp();
                         if (fgbj == 1)
                         {
                             richTextBox9.AppendText("循环次数清除成功！\r\n");
@@ -647,7 +647,7 @@ namespace dornevel
                             fgRTC = 0;
                             fgisp = 0;
                             richTextBox9.AppendText("循环次数清除错误！！\r\n");
-                            keupdatamode();
+                            ReadyNextScan();
                         }
                     }
                 }
@@ -655,7 +655,7 @@ namespace dornevel
                 {
                     progressBar1.Value = 60;
                     RxClear();
-                    ssss = null;
+                    rxHexText = null;
                     fgbj = 0;
                     isptimeout = 0;
                     ispNoRespCount = 0;
@@ -667,14 +667,14 @@ namespace dornevel
                     isptimeout++;
                     if (isptimeout <= USB_HB_PROBE_TIMEOUT)
                     {
-                        rxdata222();
+                        checkIspResp();
                         if (fgbj == 1)
                         {
                             fgRTC = 0;
                             fgisp = 0;
                             progressBar1.Value = 100;
                             richTextBox9.AppendText("电池编号烧写成功！！\r\n");
-                            keupdatamode();
+                            ReadyNextScan();
                             // Auto calibration starts only after a successful serial write, and
                             // only while USBPortSet is 1.
                             if (checkBoxAutoCal.Checked)
@@ -705,7 +705,7 @@ namespace dornevel
                             fgRTC = 0;
                             fgisp = 0;
                             richTextBox9.AppendText("电池编号烧写错误！！\r\n");
-                            keupdatamode();
+                            ReadyNextScan();
                         }
                     }
                 }
@@ -724,7 +724,7 @@ namespace dornevel
                     FocusWholeMachineSn();
                     // Setting this to 1 makes the next Enter in the serial box drop stale text
                     // after the caret.
-                    fgkeyupdatamdoe = 1;
+                    fgNewPack = 1;
                 }
                 else
                 {
@@ -741,7 +741,7 @@ namespace dornevel
                     richTextBox5.Text = "";
                     richTextBox6.Text = "";
                     richTextBox7.Text = "";
-                    fgkeyupdatamdoe = 0;
+                    fgNewPack = 0;
                 }
                 MessageBox.Show("电池编号数量不对", "错误提醒", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }
@@ -759,7 +759,7 @@ namespace dornevel
             richTextBox11.SelectionLength = 0;
             richTextBox11.Focus();
         }
-        private void keupdatamode()
+        private void ReadyNextScan()
         {
             if (checkBoxTelleRaSN.Checked || checkBoxEnableMES.Checked)
             {
@@ -780,13 +780,13 @@ namespace dornevel
             }
             // Set to 1 so the next Enter in the first box treats it as a new pack and clears the
             // boxes after it.
-            fgkeyupdatamdoe = 1;
+            fgNewPack = 1;
         }
         private void richTextBox11_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.KeyCode == Keys.Return)
             {
-                if (fgkeyupdatamdoe == 1)
+                if (fgNewPack == 1)
                 {
                     int tem = richTextBox11.SelectionStart;
                     // When a run has just ended, the text from the caret onward is dropped and the
@@ -796,7 +796,7 @@ namespace dornevel
                     richTextBox5.Text = "";
                     richTextBox6.Text = "";
                     richTextBox7.Text = "";
-                    fgkeyupdatamdoe = 0;
+                    fgNewPack = 0;
                 }
 
                 // In MES mode the cells come from the query, so focus does not move to the first
@@ -852,7 +852,7 @@ namespace dornevel
             {
                 SetMesStatus(MesStatusKind.Error, "MES查询失败");
                 richTextBox9.AppendText("[MES] 查询失败：" + r.Message + "\r\n");
-                keupdatamode();
+                ReadyNextScan();
                 return;
             }
             RichTextBox[] boxes = { richTextBox3, richTextBox5, richTextBox6, richTextBox7 };
@@ -876,7 +876,7 @@ namespace dornevel
             MesConfig cfg = MesConfig.Load();
             cfg.MesEnabled = checkBoxEnableMES.Checked;
             cfg.Save();
-            keupdatamode();
+            ReadyNextScan();
         }
 
         private void buttonMesSettings_Click(object sender, EventArgs e)
@@ -897,14 +897,14 @@ namespace dornevel
                 progressBar1.Value = 0;
                 // On the first box of a new pack, this keeps the text before the caret and clears
                 // the remaining cells.
-                if (fgkeyupdatamdoe == 1)
+                if (fgNewPack == 1)
                 {
                     int tem = richTextBox3.SelectionStart;
                     richTextBox3.Text = richTextBox3.Text.Remove(tem, richTextBox3.Text.Length - tem);
                     richTextBox5.Text = "";
                     richTextBox6.Text = "";
                     richTextBox7.Text = "";
-                    fgkeyupdatamdoe = 0;
+                    fgNewPack = 0;
                 }
 
                 // The next cell box is opened only while more cells are expected. On the last
@@ -932,7 +932,7 @@ namespace dornevel
                     if (checkBox1.Checked == true)
                         fgisp = 1;
                     else
-                        keupdatamode();
+                        ReadyNextScan();
                 }
                 e.SuppressKeyPress = true;
             }
@@ -964,7 +964,7 @@ namespace dornevel
                     if (checkBox1.Checked == true)
                         fgisp = 1;
                     else
-                        keupdatamode();
+                        ReadyNextScan();
                 }
                 e.SuppressKeyPress = true;
             }
@@ -995,7 +995,7 @@ namespace dornevel
                     if (checkBox1.Checked == true)
                         fgisp = 1;
                     else
-                        keupdatamode();
+                        ReadyNextScan();
                 }
                 e.SuppressKeyPress = true;
             }
@@ -1014,7 +1014,7 @@ namespace dornevel
                 if (checkBox1.Checked == true)
                     fgisp = 1;
                 else
-                    keupdatamode();
+                    ReadyNextScan();
             }
         }
 
@@ -1022,14 +1022,14 @@ namespace dornevel
         {
             try
             {
-                if (fgssset == 1)
+                if (fgModelSet == 1)
                 {
                     // Cancelling makes the count editable again only in manual mode, because in
                     // config mode it comes from the model entry.
                     richTextBox4.Enabled = !checkBoxImportModel.Checked;
                     comboBoxModel.Enabled = true;
                     button30.Text = "设置";
-                    fgssset = 0;
+                    fgModelSet = 0;
                     richTextBox3.Text = "";
                     richTextBox5.Text = "";
                     richTextBox6.Text = "";
@@ -1040,11 +1040,11 @@ namespace dornevel
                     richTextBox6.Enabled = false;
                     richTextBox7.Enabled = false;
                 }
-                else if (fgssset == 0)
+                else if (fgModelSet == 0)
                 {
                     // A count that is not a number throws FormatException, which the catch below
                     // reports.
-                    int temxx = int.Parse(richTextBox4.Text);
+                    int count = int.Parse(richTextBox4.Text);
                     BatModel = comboBoxModel.Text;
                     batnumber = 0;
                     richTextBox3.Text = "";
@@ -1063,25 +1063,25 @@ namespace dornevel
                         MessageBox.Show("电池型号没有设置", "错误提醒", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                         return;
                     }
-                    if (temxx > 4 || temxx <= 0)
+                    if (count > 4 || count <= 0)
                     {
                         MessageBox.Show("最多设置4个编号", "错误提醒", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     }
                     else
                     {
                         fgisp = 0;
-                        batnumber = temxx;
+                        batnumber = count;
                         richTextBox9.Enabled = true;
                         button30.Text = "取消";
                         richTextBox9.AppendText("设置成功！！\r\n");
                         richTextBox4.Enabled = false;
                         comboBoxModel.Enabled = false;
-                        fgssset = 1;
+                        fgModelSet = 1;
                         // Only the boxes up to batnumber are enabled, so the scan cannot go past
                         // the model's cell count.
                         if (batnumber > 0)
                         {
-                            fgkeyupdatamdoe = 0;
+                            fgNewPack = 0;
                             richTextBox3.Enabled = true;
                             richTextBox3.ImeMode = ImeMode.Disable;
                             richTextBox5.Enabled = batnumber > 1;

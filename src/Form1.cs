@@ -147,8 +147,8 @@ namespace dornevel
 
             // Keep a copy of the sent frame in ispdata so echo matching and ResendIspFrame use
             // this frame.
-            ipslen = 14;
-            for (int i = 0; i < ipslen; i++)
+            isplen = 14;
+            for (int i = 0; i < isplen; i++)
             {
                 ispdata[i] = data[i];
             }
@@ -173,8 +173,8 @@ namespace dornevel
             byte cs = 0;
             for (int i = 0; i < 8; i++) cs ^= data[i];
             data[8] = cs;
-            ipslen = 9;
-            for (int i = 0; i < ipslen; i++) ispdata[i] = data[i];
+            isplen = 9;
+            for (int i = 0; i < isplen; i++) ispdata[i] = data[i];
             if (SerialPortSet == 1 && SerialPort.IsOpen)
             {
                 SerialPort.Write(data, 0, 9);
@@ -206,8 +206,8 @@ namespace dornevel
             // The XOR covers bytes 0..8; bytes 7 and 8 are zero here.
             for (int i = 0; i < 9; i++) cs ^= data[i];
             data[9] = cs;
-            ipslen = 10;
-            for (int i = 0; i < ipslen; i++) ispdata[i] = data[i];
+            isplen = 10;
+            for (int i = 0; i < isplen; i++) ispdata[i] = data[i];
             if (SerialPortSet == 1 && SerialPort.IsOpen)
             {
                 SerialPort.Write(data, 0, 10);
@@ -221,23 +221,23 @@ namespace dornevel
         private void ResendIspFrame()
         {
             // Nothing has been stored yet, so there is nothing to resend.
-            if (ipslen <= 0) return;
-            byte[] d = new byte[ipslen];
-            for (int i = 0; i < ipslen; i++) d[i] = ispdata[i];
+            if (isplen <= 0) return;
+            byte[] d = new byte[isplen];
+            for (int i = 0; i < isplen; i++) d[i] = ispdata[i];
             if (SerialPortSet == 1 && SerialPort.IsOpen)
             {
-                SerialPort.Write(d, 0, ipslen);
+                SerialPort.Write(d, 0, isplen);
                 richTextBox2.AppendText("[串口] 重发ISP帧 | HEX=" + BitConverter.ToString(d).Replace("-", " ") + "\r\n");
             }
             else if (USBPortSet == 1)
-                _usbHost.WriteDataToDevice(0, d, (uint)ipslen, 1000);
+                _usbHost.WriteDataToDevice(0, d, (uint)isplen, 1000);
             // Clear the echo-match flag so only an echo of this resend can set it again.
             fgbj = 0;
         }
         private void sentusbcoding()
         {
-            byte[] b1 = Encoding.UTF8.GetBytes(BatModel);
-            byte blen = (byte)b1.Length;
+            byte[] modelBytes = Encoding.UTF8.GetBytes(BatModel);
+            byte modelLen = (byte)modelBytes.Length;
             byte[] data;
             int len;
 
@@ -247,7 +247,7 @@ namespace dornevel
 
                 // SN长度和数据
                 byte[] sn = Encoding.UTF8.GetBytes(richTextBox11.Text);
-                byte warnLen = (byte)sn.Length;
+                byte snLen = (byte)sn.Length;
 
                 // 合并SN和电池编号
                 System.Text.StringBuilder merged = new System.Text.StringBuilder(BatModel);
@@ -261,7 +261,7 @@ namespace dornevel
 
                 // The length is 9 header bytes, the two length bytes, the checksum and both
                 // payloads. For example, a 10-byte SN and a 20-byte merged string give 42.
-                len = 12 + warnLen + mergedLen;
+                len = 12 + snLen + mergedLen;
 
                 // Build merged frame
                 data = new byte[len];
@@ -270,10 +270,10 @@ namespace dornevel
 
                 int pos = 9;
                 // Each length is a single byte, so each field must stay under 256 bytes.
-                data[pos++] = warnLen;
-                for (int i = 0; i < warnLen; i++) data[pos + i] = sn[i];
+                data[pos++] = snLen;
+                for (int i = 0; i < snLen; i++) data[pos + i] = sn[i];
 
-                pos += warnLen;
+                pos += snLen;
                 data[pos++] = mergedLen;
                 for (int i = 0; i < mergedLen; i++) data[pos + i] = mergedBytes[i];
 
@@ -288,47 +288,47 @@ namespace dornevel
             else
             {
                 // 帧: Header(9) + 型号长度(1) + 型号 + 每节电池: 编号长度(1) + 编号 + CheckSum(1)
-                byte[] b6 = Encoding.UTF8.GetBytes(richTextBox3.Text);
-                byte[] b7 = Encoding.UTF8.GetBytes(richTextBox5.Text);
-                byte[] b8 = Encoding.UTF8.GetBytes(richTextBox6.Text);
-                byte[] b9 = Encoding.UTF8.GetBytes(richTextBox7.Text);
-                byte b2 = (byte)b6.Length;
-                byte b3 = (byte)b7.Length;
-                byte b4 = (byte)b8.Length;
-                byte b5 = (byte)b9.Length;
+                byte[] cell1 = Encoding.UTF8.GetBytes(richTextBox3.Text);
+                byte[] cell2 = Encoding.UTF8.GetBytes(richTextBox5.Text);
+                byte[] cell3 = Encoding.UTF8.GetBytes(richTextBox6.Text);
+                byte[] cell4 = Encoding.UTF8.GetBytes(richTextBox7.Text);
+                byte cell1Len = (byte)cell1.Length;
+                byte cell2Len = (byte)cell2.Length;
+                byte cell3Len = (byte)cell3.Length;
+                byte cell4Len = (byte)cell4.Length;
 
                 // The buffer may be longer than the frame; only len bytes are checksummed and
                 // sent.
-                data = new byte[20 + blen + b2 + b3 + b4 + b5]; // define byte[] Data
+                data = new byte[20 + modelLen + cell1Len + cell2Len + cell3Len + cell4Len]; // define byte[] Data
                 data[0] = 0x5a; data[1] = 0x5a; data[2] = 0x5a; data[3] = 0xa5;
                 data[4] = (byte)'E'; data[5] = (byte)'S';
                 // The base length is the header, model length byte, model, first battery length
                 // byte, first battery and checksum. Each further battery adds its length plus one.
-                len = 9 + blen + 1 + b2 + 1 + 1;
+                len = 9 + modelLen + 1 + cell1Len + 1 + 1;
 
                 int pos = 9;
-                data[pos++] = blen;
-                for (int i = 0; i < blen; i++) data[pos + i] = b1[i];
-                pos += blen;
-                data[pos++] = b2;
-                for (int i = 0; i < b2; i++) data[pos + i] = b6[i];
+                data[pos++] = modelLen;
+                for (int i = 0; i < modelLen; i++) data[pos + i] = modelBytes[i];
+                pos += modelLen;
+                data[pos++] = cell1Len;
+                for (int i = 0; i < cell1Len; i++) data[pos + i] = cell1[i];
                 if (batnumber > 1)
                 {
-                    pos += b2; data[pos++] = b3;
-                    for (int i = 0; i < b3; i++) data[pos + i] = b7[i];
-                    len = len + b3 + 1;
+                    pos += cell1Len; data[pos++] = cell2Len;
+                    for (int i = 0; i < cell2Len; i++) data[pos + i] = cell2[i];
+                    len = len + cell2Len + 1;
                 }
                 if (batnumber > 2)
                 {
-                    pos += b3; data[pos++] = b4;
-                    for (int i = 0; i < b4; i++) data[pos + i] = b8[i];
-                    len = len + b4 + 1;
+                    pos += cell2Len; data[pos++] = cell3Len;
+                    for (int i = 0; i < cell3Len; i++) data[pos + i] = cell3[i];
+                    len = len + cell3Len + 1;
                 }
                 if (batnumber > 3)
                 {
-                    pos += b4; data[pos++] = b5;
-                    for (int i = 0; i < b5; i++) data[pos + i] = b9[i];
-                    len = len + b5 + 1;
+                    pos += cell3Len; data[pos++] = cell4Len;
+                    for (int i = 0; i < cell4Len; i++) data[pos + i] = cell4[i];
+                    len = len + cell4Len + 1;
                 }
                 data[6] = (byte)(len & 0xff);
                 data[7] = (byte)((len >> 8) & 0xff);
@@ -346,8 +346,8 @@ namespace dornevel
             data[len - 1] = checksum;
 
             // Only as much as fits in ispdata is kept for echo matching.
-            ipslen = Math.Min(len, ispdata.Length);
-            for (int i = 0; i < ipslen; i++)
+            isplen = Math.Min(len, ispdata.Length);
+            for (int i = 0; i < isplen; i++)
             {
                 ispdata[i] = data[i];
             }
@@ -355,16 +355,16 @@ namespace dornevel
             bool state = _usbHost.WriteDataToDevice(0, data, (uint)len, 1000);
         }
 
-        private void rxdata222()
+        private void checkIspResp()
         {
             if (fgPrint == 1)
             {
                 fgPrint = 0;
                 string input = RxTake();
-                ssss = ssss + input;
-                // The accumulated hex text is matched against the last sent frame, and ssss is
+                rxHexText = rxHexText + input;
+                // The accumulated hex text is matched against the last sent frame, and rxHexText is
                 // passed by ref so the matcher can trim it.
-                fgbj = EchoFrameMatcher.Match(ref ssss, ispdata, ipslen) ? 1 : 0;
+                fgbj = EchoFrameMatcher.Match(ref rxHexText, ispdata, isplen) ? 1 : 0;
             }
         }
 
@@ -628,17 +628,17 @@ namespace dornevel
         // ── ISP回显检测 ──
         private void checkUSBCmdResp()
         {
-            // The expected echo is whatever frame was last copied into usbCmdRxData, so a response
+            // The expected echo is whatever frame was last copied into usbCmdTxData, so a response
             // is only matched against the command just sent.
-            if (fgPrint == 1) { fgPrint = 0; string input = RxTake(); ssss = ssss + input; fgUSBCmdResp = EchoFrameMatcher.Match(ref ssss, usbCmdRxData, usbCmdRxLen) ? 1 : 0; }
+            if (fgPrint == 1) { fgPrint = 0; string input = RxTake(); rxHexText = rxHexText + input; fgUSBCmdResp = EchoFrameMatcher.Match(ref rxHexText, usbCmdTxData, usbCmdTxLen) ? 1 : 0; }
         }
         private void checkUSBCalResp()
         {
-            if (fgPrint == 1) { fgPrint = 0; string input = RxTake(); ssss = ssss + input;
+            if (fgPrint == 1) { fgPrint = 0; string input = RxTake(); rxHexText = rxHexText + input;
                 // This needs at least 18 bytes as hex text (36 characters), and only the first 18
                 // bytes are parsed.
-                if (ssss != null && ssss.Length >= 3 * 12) {
-                    byte[] rx = new byte[18]; for (int ci = 0; ci < 18; ci++) rx[ci] = (byte)Convert.ToInt32(ssss.Substring(ci * 2, 2), 16);
+                if (rxHexText != null && rxHexText.Length >= 3 * 12) {
+                    byte[] rx = new byte[18]; for (int ci = 0; ci < 18; ci++) rx[ci] = (byte)Convert.ToInt32(rxHexText.Substring(ci * 2, 2), 16);
                     int oADC = -1, oIIC = -1, oCAL = -1;
                     // The ASCII tags "ADC=", "IIC=" and "CAL=" are searched at offsets 0..12, so
                     // each tag plus its value lies within the 18 bytes. Only the first match of
@@ -669,16 +669,16 @@ namespace dornevel
         }
         private void checkUSBCheckSumResp()
         {
-            if (fgPrint == 1) { fgPrint = 0; string input = RxTake(); ssss = ssss + input;
-                if (ssss != null && ssss.Length >= 14) {
+            if (fgPrint == 1) { fgPrint = 0; string input = RxTake(); rxHexText = rxHexText + input;
+                if (rxHexText != null && rxHexText.Length >= 14) {
                     // "43533D" is the hex text of "CS="; the 8 hex digits after it are the 4
                     // checksum bytes.
-                    int idx = EchoFrameMatcher.ByteAlignedIndexOf(ssss, "43533D");
+                    int idx = EchoFrameMatcher.ByteAlignedIndexOf(rxHexText, "43533D");
                     // The tag plus all 8 digits must already be buffered; otherwise parsing waits
                     // for the next poll.
-                    if (idx >= 0 && ssss.Length >= idx + 6 + 8) {
+                    if (idx >= 0 && rxHexText.Length >= idx + 6 + 8) {
                         int hexStart = idx + 6;
-                        string valStr = ssss.Substring(hexStart, 8);
+                        string valStr = rxHexText.Substring(hexStart, 8);
                         byte[] vb = new byte[4]; for (int vi = 0; vi < 4; vi++) vb[vi] = (byte)Convert.ToInt32(valStr.Substring(vi * 2, 2), 16);
                         usbCheckSumResult = string.Format("{0:X2}{1:X2}{2:X2}{3:X2}", vb[0], vb[1], vb[2], vb[3]);
                         fgUSBCmdResp = 1;
@@ -713,12 +713,12 @@ namespace dornevel
                 // frames.
                 for (int i = 0; i < len - 1; i++) cs ^= data[i];
                 data[len - 1] = cs;
-                for (int i = 0; i < (int)len; i++) usbCmdRxData[i] = data[i];
-                usbCmdRxLen = (int)len;
+                for (int i = 0; i < (int)len; i++) usbCmdTxData[i] = data[i];
+                usbCmdTxLen = (int)len;
                 // The receive buffer is cleared before writing, so the echo match cannot see bytes
                 // left over from an earlier command.
                 RxClear();
-                ssss = null;
+                rxHexText = null;
                 fgUSBCmdResp = 0;
                 usbCmdTimeout = 0;
                 _usbHost.WriteDataToDevice(0, data, len, 1000);
@@ -780,9 +780,9 @@ namespace dornevel
                 len2 = (uint)data.Length;
                 byte cs3 = 0; for (int i = 0; i < len2 - 1; i++) cs3 ^= data[i];
                 data[len2 - 1] = cs3;
-                for (int i = 0; i < (int)len2; i++) usbCmdRxData[i] = data[i];
-                usbCmdRxLen = (int)len2;
-                RxClear(); ssss = null; fgUSBCmdResp = 0; usbCmdTimeout = 0;
+                for (int i = 0; i < (int)len2; i++) usbCmdTxData[i] = data[i];
+                usbCmdTxLen = (int)len2;
+                RxClear(); rxHexText = null; fgUSBCmdResp = 0; usbCmdTimeout = 0;
                 _usbHost.WriteDataToDevice(0, data, len2, 1000);
                 fgUSBCmd = 33;
             }
@@ -796,8 +796,8 @@ namespace dornevel
                     {
                         // A sample echo moves on to wait for the ADC/IIC/CAL report, and three
                         // silent attempts in a row are needed to fail.
-                        if (usbCmdType == 5) { fgUSBCmd = 49; progressBar2.Value = 75; RxClear(); ssss = null; fgUSBCmdResp = 0; usbCmdTimeout = 0; usbCalNoRespCount = 0; }
-                        else if (usbCmdType == 7) { fgUSBCmd = 65; progressBar2.Value = 75; RxClear(); ssss = null; fgUSBCmdResp = 0; usbCmdTimeout = 0; }
+                        if (usbCmdType == 5) { fgUSBCmd = 49; progressBar2.Value = 75; RxClear(); rxHexText = null; fgUSBCmdResp = 0; usbCmdTimeout = 0; usbCalNoRespCount = 0; }
+                        else if (usbCmdType == 7) { fgUSBCmd = 65; progressBar2.Value = 75; RxClear(); rxHexText = null; fgUSBCmdResp = 0; usbCmdTimeout = 0; }
                         else if (usbCmdType == 6)
                         {
                             fgUSBCmd = 0; progressBar2.Value = 100;

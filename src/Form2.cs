@@ -139,18 +139,18 @@ namespace dornevel
 
         private void timer1_Tick(object sender, EventArgs e)
         {
-            int Congfig_Arr_axisy_stop = f.Congfig_Arr_axisy_stop;
-            if (Congfig_Arr_axisy_stop == 1)
+            int Config_Arr_axisy_stop = f.Config_Arr_axisy_stop;
+            if (Config_Arr_axisy_stop == 1)
             {
-                int Congfig_Arr_axisy = f.Congfig_Arr_axisy;
-                string loop = Congfig_Arr_axisy.ToString();
+                int Config_Arr_axisy = f.Config_Arr_axisy;
+                string loop = Config_Arr_axisy.ToString();
                 string strTime;
                 DateTime times = DateTime.Now;
                 strTime = times.ToLocalTime().ToString();
 
                 this.richTextBox1.AppendText("\r\n" + strTime + ": " + loop);
 
-                f.Congfig_Arr_axisy_stop = 0;
+                f.Config_Arr_axisy_stop = 0;
             }
         }
 
@@ -171,18 +171,18 @@ namespace dornevel
 
         private void timer5_Tick(object sender, EventArgs e)
         {
-            int Congfig_Arr_axisy_stop = f.Congfig_Arr_axisy_stop;
-            if (Congfig_Arr_axisy_stop == 1)
+            int Config_Arr_axisy_stop = f.Config_Arr_axisy_stop;
+            if (Config_Arr_axisy_stop == 1)
             {
-                int Congfig_Arr_axisy = f.Congfig_Arr_axisy;
-                string loop = Congfig_Arr_axisy.ToString();
+                int Config_Arr_axisy = f.Config_Arr_axisy;
+                string loop = Config_Arr_axisy.ToString();
                 string strTime;
                 DateTime times = DateTime.Now;
                 strTime = times.ToLocalTime().ToString();
 
                 this.richTextBox1.AppendText("\r\n" + strTime + ": " + loop);
 
-                f.Congfig_Arr_axisy_stop = 0;
+                f.Config_Arr_axisy_stop = 0;
             }
         }
 

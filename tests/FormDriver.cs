@@ -32,7 +32,7 @@ namespace dornevel.Tests
             File.WriteAllText(Path.Combine(Dir, "unit_standin.ini"), unitSettings);
             File.Delete(UnitLogPath);
             File.Delete(Path.Combine(Dir, "mes_config.json"));
-            foreach (string name in new[] { "fgisp", "fgRTC", "fgUSBCmd", "fgssset", "ispcnt", "batnumber", "USBPortSet", "SerialPortSet", "fgkeyupdatamdoe", "fgPrint", "ipslen" })
+            foreach (string name in new[] { "fgisp", "fgRTC", "fgUSBCmd", "fgModelSet", "ispcnt", "batnumber", "USBPortSet", "SerialPortSet", "fgNewPack", "fgPrint", "isplen" })
                 Field(name).SetValue(null, 0);
             Field("BatModel").SetValue(null, null);
             Field("autoCalibrateAfterErase").SetValue(null, false);
