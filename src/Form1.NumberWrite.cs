@@ -521,10 +521,9 @@ namespace dornevel
                         {
                             ispcnt--;
                             fgisp = 1;
-                            string aa = ispcnt.ToString();
                             if (ispcnt > 0)
                             {
-                                richTextBox9.AppendText("ISPMODE ispcnt" + aa + "\r\n");
+                                richTextBox9.AppendText("ISPMODE ispcnt" + ispcnt + "\r\n");
                             }
                             ReadyNextScan();
                         }

@@ -155,12 +155,12 @@ namespace dornevel
 
             if (SerialPortSet == 1 && SerialPort.IsOpen)
             {
-                SerialPort.Write(data, 0, 14);
+                SerialPort.Write(data, 0, data.Length);
                 richTextBox2.AppendText("[串口] 发送RTC同步 | HEX=" + BitConverter.ToString(data).Replace("-", " ") + "\r\n");
             }
             else if (USBPortSet == 1)
             {
-                bool result = _usbHost.WriteDataToDevice(0, data, 14, 1000);
+                _usbHost.WriteDataToDevice(0, data, (uint)data.Length, 1000);
             }
         }
 
@@ -177,11 +177,11 @@ namespace dornevel
             for (int i = 0; i < isplen; i++) ispdata[i] = data[i];
             if (SerialPortSet == 1 && SerialPort.IsOpen)
             {
-                SerialPort.Write(data, 0, 9);
+                SerialPort.Write(data, 0, data.Length);
                 richTextBox2.AppendText("[串口] 发送ISPMODE | HEX=" + BitConverter.ToString(data).Replace("-", " ") + "\r\n");
             }
             else if (USBPortSet == 1)
-            { _usbHost.WriteDataToDevice(0, data, 9, 1000); }
+            { _usbHost.WriteDataToDevice(0, data, (uint)data.Length, 1000); }
         }
 
         private static byte ByteToBCD(byte b)
@@ -210,11 +210,11 @@ namespace dornevel
             for (int i = 0; i < isplen; i++) ispdata[i] = data[i];
             if (SerialPortSet == 1 && SerialPort.IsOpen)
             {
-                SerialPort.Write(data, 0, 10);
+                SerialPort.Write(data, 0, data.Length);
                 richTextBox2.AppendText("[串口] 发送清除循环次数 | HEX=" + BitConverter.ToString(data).Replace("-", " ") + "\r\n");
             }
             else if (USBPortSet == 1)
-            { _usbHost.WriteDataToDevice(0, data, 10, 1000); }
+            { _usbHost.WriteDataToDevice(0, data, (uint)data.Length, 1000); }
         }
 
         /// <summary>重发ISP帧（串口/USB）。</summary>
@@ -352,7 +352,7 @@ namespace dornevel
                 ispdata[i] = data[i];
             }
 
-            bool state = _usbHost.WriteDataToDevice(0, data, (uint)len, 1000);
+            _usbHost.WriteDataToDevice(0, data, (uint)len, 1000);
         }
 
         private void checkIspResp()
@@ -360,8 +360,7 @@ namespace dornevel
             if (fgPrint == 1)
             {
                 fgPrint = 0;
-                string input = RxTake();
-                rxHexText = rxHexText + input;
+                rxHexText += RxTake();
                 // The accumulated hex text is matched against the last sent frame, and rxHexText is
                 // passed by ref so the matcher can trim it.
                 fgbj = EchoFrameMatcher.Match(ref rxHexText, ispdata, isplen) ? 1 : 0;
@@ -630,11 +629,11 @@ namespace dornevel
         {
             // The expected echo is whatever frame was last copied into usbCmdTxData, so a response
             // is only matched against the command just sent.
-            if (fgPrint == 1) { fgPrint = 0; string input = RxTake(); rxHexText = rxHexText + input; fgUSBCmdResp = EchoFrameMatcher.Match(ref rxHexText, usbCmdTxData, usbCmdTxLen) ? 1 : 0; }
+            if (fgPrint == 1) { fgPrint = 0; rxHexText += RxTake(); fgUSBCmdResp = EchoFrameMatcher.Match(ref rxHexText, usbCmdTxData, usbCmdTxLen) ? 1 : 0; }
         }
         private void checkUSBCalResp()
         {
-            if (fgPrint == 1) { fgPrint = 0; string input = RxTake(); rxHexText = rxHexText + input;
+            if (fgPrint == 1) { fgPrint = 0; rxHexText += RxTake();
                 // This needs at least 18 bytes as hex text (36 characters), and only the first 18
                 // bytes are parsed.
                 if (rxHexText != null && rxHexText.Length >= 3 * 12) {
@@ -669,7 +668,7 @@ namespace dornevel
         }
         private void checkUSBCheckSumResp()
         {
-            if (fgPrint == 1) { fgPrint = 0; string input = RxTake(); rxHexText = rxHexText + input;
+            if (fgPrint == 1) { fgPrint = 0; rxHexText += RxTake();
                 if (rxHexText != null && rxHexText.Length >= 14) {
                     // "43533D" is the hex text of "CS="; the 8 hex digits after it are the 4
                     // checksum bytes.

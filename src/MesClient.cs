@@ -588,7 +588,7 @@ namespace dornevel
         // 生成远端 PowerShell 脚本: 在跳板机上 POST JSON → MES API, 输出响应体
         private static string BuildRemotePostScript(string url, string body)
         {
-            string ps = "try { " +
+            return "try { " +
                 "$wc = New-Object System.Net.WebClient; " +
                 "$wc.Headers['Content-Type'] = 'application/json; charset=utf-8'; " +
                 "$resp = $wc.UploadData('" + PsEscape(url) + "', 'POST', [System.Text.Encoding]::UTF8.GetBytes('" + PsEscape(body) + "')); " +
@@ -598,7 +598,6 @@ namespace dornevel
                 "if ($r -ne $null) { $sr = New-Object System.IO.StreamReader($r.GetResponseStream(), [System.Text.Encoding]::UTF8); [System.Console]::Out.Write($sr.ReadToEnd()) } " +
                 "else { [System.Console]::Error.Write('MES_HTTP_ERROR: ' + $_.Exception.Message); exit 3 } " +
                 "} catch { [System.Console]::Error.Write('MES_ERROR: ' + $_.Exception.Message); exit 3 }";
-            return ps;
         }
 
         // 编码为 PowerShell -EncodedCommand : 彻底规避服务器命令行引号解析问题
