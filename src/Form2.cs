@@ -57,9 +57,9 @@ namespace dornevel
         private float Time_s;
         public bool Time_Start;
 
-        private float pinotXbefore;
+        private float pointXbefore;
 
-        private float pinotYbefore;
+        private float pointYbefore;
 
         public string strStartime;
 
@@ -71,9 +71,6 @@ namespace dornevel
             this.graphics = Graphics.FromImage(bitmap);
             Font font = new Font("Arial", 9, FontStyle.Regular);//定义坐标字体
             graphics.FillRectangle(Brushes.Black, 0, 0, width, height);
-            Brush brush1 = new SolidBrush(Color.Blue);   //坐标原点圆点颜色
-            Brush brush2 = new SolidBrush(Color.SaddleBrown); //坐标定点字体颜色
-            Brush brushknob = new SolidBrush(Color.Red);  //曲线转点
             Pen penborder = new Pen(Color.White, 1);      //坐标边框颜色
             int rect_w = width - 60;
             int rect_h = height - 70;
@@ -82,16 +79,13 @@ namespace dornevel
             Pen penline = new Pen(Color.White, 1);
             penline.DashStyle = System.Drawing.Drawing2D.DashStyle.Custom; //显示虚线
             penline.DashPattern = new float[2] { 2, 2 };    //设定虚线显示的参数
-            Pen penXline = new Pen(Color.Red, 1);
-
-            Pen penYline = new Pen(Color.Yellow, 1);
 
             //绘制X坐标分隔线
-            int reduciton_param = rect_w / 17;
+            int cut_w = rect_w / 17;
             for (int i = 0; i < 17; i++)
             {
-                graphics.DrawLine(penline, new Point(reduciton_param + 40, 40), new Point(reduciton_param + 40, rect_h + 40));
-                reduciton_param = reduciton_param + rect_w / 17;
+                graphics.DrawLine(penline, new Point(cut_w + 40, 40), new Point(cut_w + 40, rect_h + 40));
+                cut_w = cut_w + rect_w / 17;
             }
             //绘制Y坐标分隔线
             int cut_h = rect_h / 8;
@@ -103,12 +97,12 @@ namespace dornevel
 
             //创建X轴的坐标文本值
             string[] printX = { " 10", " 20", " 30", " 40", " 50", " 60", " 70", " 80", " 90", " 100", "110", "120", "130", "140", "150", "160", "170" };
-            reduciton_param = rect_w / 17;
+            cut_w = rect_w / 17;
 
             for (int i = 0; i < 17; i++)
             {
-                graphics.DrawString(printX[i].ToString(), font, Brushes.Yellow, (float)(reduciton_param + 40 - 15), (float)(rect_h + 40));
-                reduciton_param = reduciton_param + rect_w / 17;
+                graphics.DrawString(printX[i], font, Brushes.Yellow, cut_w + 40 - 15, rect_h + 40);
+                cut_w = cut_w + rect_w / 17;
             }
             graphics.DrawString("min", font, Brushes.Yellow, rect_w, rect_h + 50);
 
@@ -117,13 +111,12 @@ namespace dornevel
             cut_h = height / 8;
             for (int i = 0; i < 8; i++)
             {
-                graphics.DrawString(printY[i].ToString(), font, Brushes.Green, 5, (float)(cut_h - 5));
+                graphics.DrawString(printY[i], font, Brushes.Green, 5, cut_h - 5);
                 cut_h = cut_h + rect_h / 8;
             }
             graphics.DrawString("W:", font, Brushes.Green, 5, 5);
            
-            font.Dispose(); brush1.Dispose(); brush2.Dispose(); brushknob.Dispose();
-            penborder.Dispose(); penline.Dispose(); penXline.Dispose(); penYline.Dispose();
+            font.Dispose(); penborder.Dispose(); penline.Dispose();
             this.graphics.Dispose();
             return bitmap;
         }
@@ -139,16 +132,9 @@ namespace dornevel
 
         private void timer1_Tick(object sender, EventArgs e)
         {
-            int Config_Arr_axisy_stop = f.Config_Arr_axisy_stop;
-            if (Config_Arr_axisy_stop == 1)
+            if (f.Config_Arr_axisy_stop == 1)
             {
-                int Config_Arr_axisy = f.Config_Arr_axisy;
-                string loop = Config_Arr_axisy.ToString();
-                string strTime;
-                DateTime times = DateTime.Now;
-                strTime = times.ToLocalTime().ToString();
-
-                this.richTextBox1.AppendText("\r\n" + strTime + ": " + loop);
+                this.richTextBox1.AppendText("\r\n" + DateTime.Now + ": " + f.Config_Arr_axisy);
 
                 f.Config_Arr_axisy_stop = 0;
             }
@@ -171,16 +157,9 @@ namespace dornevel
 
         private void timer5_Tick(object sender, EventArgs e)
         {
-            int Config_Arr_axisy_stop = f.Config_Arr_axisy_stop;
-            if (Config_Arr_axisy_stop == 1)
+            if (f.Config_Arr_axisy_stop == 1)
             {
-                int Config_Arr_axisy = f.Config_Arr_axisy;
-                string loop = Config_Arr_axisy.ToString();
-                string strTime;
-                DateTime times = DateTime.Now;
-                strTime = times.ToLocalTime().ToString();
-
-                this.richTextBox1.AppendText("\r\n" + strTime + ": " + loop);
+                this.richTextBox1.AppendText("\r\n" + DateTime.Now + ": " + f.Config_Arr_axisy);
 
                 f.Config_Arr_axisy_stop = 0;
             }
@@ -198,34 +177,24 @@ namespace dornevel
 
         
 
-        private void Draw_Cure(float x, float y)
+        private void DrawCurvePoint(float x, float y)
         {
             //画在图片上，重绘后不丢
             Graphics g = Graphics.FromImage(this.pictureBox1.Image);
-            Brush PenCir = new SolidBrush(Color.Red);
+            Brush BrushCir = new SolidBrush(Color.Red);
             Pen PenLine = new Pen(Color.Yellow, 1);
-            PointF[] curvePoints = new PointF[2];
-            {
-                // 使前一个点位置的变量等于临时变量
-                float x1 = x;
-                float y1 = y;
+            // 前一个点到这个点
+            PointF[] curvePoints = { new PointF(pointXbefore, pointYbefore), new PointF(x, y) };
+            pointXbefore = x;
+            pointYbefore = y;
 
-                // 添加坐标
-                curvePoints[0] = new PointF(pinotXbefore, pinotYbefore);
-                curvePoints[1] = new PointF(x1, y1);
-
-                // 更新坐标
-                pinotXbefore = x1;
-                pinotYbefore = y1;
-            }
-
-            g.FillEllipse(PenCir, x - 4, y - 4, 8, 8);//画实心小圆
+            g.FillEllipse(BrushCir, x - 4, y - 4, 8, 8);//画实心小圆
 
             g.DrawCurve(PenLine, curvePoints, Tension);//画曲线
 
             // 释放资源
             g.Dispose();
-            PenCir.Dispose();
+            BrushCir.Dispose();
             PenLine.Dispose();
             this.pictureBox1.Image = this.pictureBox1.Image;
         }
@@ -234,16 +203,16 @@ namespace dornevel
         {
             if (Time_Start)
             {
-                Draw_Cure(200, 200);
+                DrawCurvePoint(200, 200);
                 return;
             }
             Time_Start = true;
             this.timer4.Enabled = true;
             this.timer2.Enabled = true;
             strStartime = DateTime.Now.TimeOfDay.ToString();
-            pinotXbefore = 40;
-            pinotYbefore = 40;
-            Draw_Cure(100, 100);
+            pointXbefore = 40;
+            pointYbefore = 40;
+            DrawCurvePoint(100, 100);
         }
 
         private void richTextBox1_TextChanged(object sender, EventArgs e)
